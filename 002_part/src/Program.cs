@@ -134,8 +134,9 @@ internal sealed class Launcher : Form
         _status.Text = message;
         _progress.Value = Math.Max(0, Math.Min(100, percent));
         // RunAsync runs on the UI thread between awaits, so this repaints the status before
-        // blocking work.
-        Application.DoEvents();
+        // blocking work. DoEvents would nest a message loop, which under Mono swallows the quit
+        // that Close posts, and the launcher never ends.
+        Refresh();
     }
 
     private static string ReadVersion()
