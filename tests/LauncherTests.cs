@@ -11,6 +11,7 @@ public class LauncherTests : IDisposable
     private static readonly Assembly Launcher = Assembly.LoadFrom(Path.Combine(Programs.Folder, "LMU Trainer Launcher.exe"));
     private readonly string _home = Programs.NewFolder();
     private readonly string _appRoot;
+    private readonly string _dataRoot;
     private readonly string _installRoot;
 
     public LauncherTests()
@@ -19,9 +20,11 @@ public class LauncherTests : IDisposable
         var register = new ProcessStartInfo("bash", "\"" + FindRepositoryFile("stubs/WebView2/register.sh") + "\"") { UseShellExecute = false };
         register.EnvironmentVariables["HOME"] = _home;
         Process.Start(register).WaitForExit();
+        string home = Path.Combine(_home, ".local", "share", "LMU Trainer");
+        _appRoot = Path.Combine(home, "app");
+        _dataRoot = Path.Combine(home, "data");
         using (var reader = new StreamReader(Launcher.GetManifestResourceStream("LmuTrainer.version.txt")))
         {
-            _appRoot = Path.Combine(_home, ".local", "share", "LMU Trainer", "app");
             _installRoot = Path.Combine(_appRoot, reader.ReadToEnd().Trim());
         }
     }
@@ -86,24 +89,23 @@ public class LauncherTests : IDisposable
     // in its environment) and returns the shell's command line.
     private string RunLauncher(string arguments)
     {
-        string dataRoot = Path.Combine(_home, ".local", "share", "LMU Trainer", "data");
         using (Process launcher = Programs.Start("LMU Trainer Launcher.exe", arguments, _home, null))
         {
             Assert.True(launcher.WaitForExit(60000), "The launcher did not close.");
         }
-        Assert.True(Directory.Exists(dataRoot));
+        Assert.True(Directory.Exists(_dataRoot));
         foreach (string process in Directory.GetDirectories("/proc"))
         {
             string environment;
             try { environment = File.ReadAllText(Path.Combine(process, "environ")); } catch (Exception) { continue; }
-            if (environment.Split('\0').Contains("LMU_TRAINER_DATA=" + dataRoot))
+            if (environment.Split('\0').Contains("LMU_TRAINER_DATA=" + _dataRoot))
             {
                 string commandLine = File.ReadAllText(Path.Combine(process, "cmdline")).Replace('\0', ' ').Trim();
                 Programs.End(int.Parse(Path.GetFileName(process)));
                 return commandLine;
             }
         }
-        throw new Xunit.Sdk.XunitException("The shell is not running with LMU_TRAINER_DATA set to " + dataRoot + ".");
+        throw new Xunit.Sdk.XunitException("The shell is not running with LMU_TRAINER_DATA set to " + _dataRoot + ".");
     }
 
     private static string FindRepositoryFile(string name)
