@@ -96,11 +96,14 @@ internal sealed class Launcher : Form
             dataRoot = Path.Combine(home, "data");
             marker = Path.Combine(installRoot, ".installed");
 
-            // Removing the folder also removes its marker, which forces a fresh unpack below.
+            // Removing the folder also removes its marker, which forces a fresh unpack below. A
+            // folder that can't be removed (files in use) stops the start, so the old copy can't
+            // pass for a reinstall.
             if (_reinstall && Directory.Exists(installRoot))
             {
                 SetStatus("Removing the previous installation…", 0);
                 await Task.Run(removeInstall);
+                if (Directory.Exists(installRoot)) { throw new InvalidOperationException("The previous installation could not be removed. Close LMU Trainer and try again."); }
             }
 
             if (!File.Exists(marker))
