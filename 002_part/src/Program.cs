@@ -76,12 +76,6 @@ internal sealed class Launcher : Form
         string dataRoot = null;
         string marker = null;
 
-        // These delegates capture the locals by reference; they run only after the try block
-        // assigns them.
-        Action removeInstall = delegate { DeleteDirectory(installRoot); };
-        Action install = delegate { Install(installRoot, marker); };
-        Action removeOldVersions = delegate { RemoveOldVersions(Path.Combine(home, "app"), version); };
-
         try
         {
             if (!IsWebView2Installed() && !ConfirmMissingWebView2())
@@ -102,14 +96,14 @@ internal sealed class Launcher : Form
             if (_reinstall && Directory.Exists(installRoot))
             {
                 SetStatus("Removing the previous installation…", 0);
-                await Task.Run(removeInstall);
+                await Task.Run(() => DeleteDirectory(installRoot));
                 if (Directory.Exists(installRoot)) { throw new InvalidOperationException("The previous installation could not be removed. Close LMU Trainer and try again."); }
             }
 
             if (!File.Exists(marker))
             {
                 SetStatus("Unpacking LMU Trainer " + version + "… this only happens once.", 0);
-                await Task.Run(install);
+                await Task.Run(() => Install(installRoot, marker));
             }
 
             // Data lives outside the versioned folders so it survives version cleanup and
@@ -118,7 +112,7 @@ internal sealed class Launcher : Form
             SetStatus("Starting LMU Trainer…", 100);
             // Old versions are removed only after the current one is in place, so a failed unpack
             // keeps them.
-            await Task.Run(removeOldVersions);
+            await Task.Run(() => RemoveOldVersions(Path.Combine(home, "app"), version));
             StartShell(installRoot, dataRoot);
             Close();
         }
