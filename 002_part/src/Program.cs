@@ -70,12 +70,6 @@ internal sealed class Launcher : Form
 
     private async Task RunAsync()
     {
-        string version = null;
-        string home = null;
-        string installRoot = null;
-        string dataRoot = null;
-        string marker = null;
-
         try
         {
             if (!IsWebView2Installed() && !ConfirmMissingWebView2())
@@ -84,11 +78,11 @@ internal sealed class Launcher : Form
                 return;
             }
 
-            version = ReadVersion();
-            home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LMU Trainer");
-            installRoot = Path.Combine(home, "app", version);
-            dataRoot = Path.Combine(home, "data");
-            marker = Path.Combine(installRoot, ".installed");
+            string version = ReadVersion();
+            string home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LMU Trainer");
+            string installRoot = Path.Combine(home, "app", version);
+            string dataRoot = Path.Combine(home, "data");
+            string marker = Path.Combine(installRoot, ".installed");
 
             // Removing the folder also removes its marker, which forces a fresh unpack below. A
             // folder that can't be removed (files in use) stops the start, so the old copy can't
